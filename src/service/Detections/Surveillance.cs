@@ -1,0 +1,3 @@
+namespace QuaviLin.Detections;
+
+internal sealed record Signature(long Id, string Type, string Valeur);
