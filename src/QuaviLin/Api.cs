@@ -23,6 +23,9 @@ internal sealed class Api : IDisposable
     // Tant que cette date n'est pas passee, les signes de vie passent par la RPC ac_heartbeat. Non persistee.
     private DateTime relaisEnPauseJusqua = DateTime.MinValue;
 
+    // Adresse du site (avant « /anticheat »).
+    public static string Base => Config.SiteUrl;
+
     public Api()
     {
         http = new HttpClient

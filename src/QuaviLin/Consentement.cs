@@ -31,7 +31,7 @@ QUI VOIT CES DONNÉES ET COMBIEN DE TEMPS
 • Les administrateurs et les modérateurs de Nova Arena (alertes et captures), uniquement pour vérifier les matchs et les litiges.
 • Tout est effacé automatiquement au bout de 30 jours.
 • Le signe de vie passe par notre serveur relais (OVHcloud, situé à Singapour), qui ne garde rien : il le transmet à notre base de données (Supabase), où tout est stocké.
-• Tu peux refuser : tu ne pourras simplement pas jouer les matchs où l'anti-cheat est obligatoire. Tu peux retirer ton accord en fermant le programme et en supprimant le dossier %APPDATA%\UltimateAntiCheat. Pour toute demande (accès, effacement), contacte un administrateur sur le Discord de Nova Arena.
+• Tu peux refuser : tu ne pourras simplement pas jouer les matchs où l'anti-cheat est obligatoire. Tu peux retirer ton accord en fermant le programme et en supprimant le dossier %APPDATA%\QuaviLin. Pour toute demande (accès, effacement), contacte un administrateur sur le Discord de Nova Arena.
 
 Détails complets : https://nova-arena.example/anticheat";
 

@@ -36,7 +36,7 @@ static class Program
         try
         {
             using var api = new Api();
-            var infos = api.Rpc("ac_infos", new { }).GetAwaiter().GetResult();
+            var infos = Task.Run(() => api.Rpc("ac_infos", new { })).GetAwaiter().GetResult(); // Hors du contexte WinForms : pas d'interblocage.
             int min = infos?["version_min"]?.GetValue<int>() ?? 0;
             int dernière = infos?["version_derniere"]?.GetValue<int>() ?? 0;
             if (Version.Numero < min)

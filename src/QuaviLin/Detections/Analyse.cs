@@ -49,7 +49,7 @@ internal static partial class Analyse
             int n = GetWindowTextW(h, buf, buf.Length);
             if (n > 0) titres.Add(new string(buf, 0, n));
             return true;
-        }, nint.Zero);
+        }, IntPtr.Zero);
 
         foreach (var titre in titres.Distinct())
             foreach (var sig in sigs)
@@ -171,14 +171,14 @@ internal static partial class Analyse
         catch { return null; }
     }
 
-    [GeneratedRegex(@"VID_([0-9A-F]{4})(?:&PID_([0-9A-F]{4}))?")]
+    // GeneratedRegex(@"VID_([0-9A-F]{4})(?:&PID_([0-9A-F]{4}))?") : UsbIdRegex (p_QuaviLin/generated), net48 n'a pas le générateur.
     private static partial Regex RegexVidPid();
 
     private static List<string> IdentifiantsPeripheriques()
     {
         var ids = new List<string>();
-        nint set = SetupDiGetClassDevsW(nint.Zero, null, nint.Zero, DIGCF_PRESENT | DIGCF_ALLCLASSES);
-        if (set == nint.Zero || set == new nint(-1)) return ids;
+        nint set = SetupDiGetClassDevsW(IntPtr.Zero, null, IntPtr.Zero, DIGCF_PRESENT | DIGCF_ALLCLASSES);
+        if (set == IntPtr.Zero || set == (nint)(-1)) return ids;
         try
         {
             var info = new SP_DEVINFO_DATA { cbSize = (uint)Marshal.SizeOf<SP_DEVINFO_DATA>() };

@@ -51,10 +51,5 @@ namespace System.Text.RegularExpressions.Generated
             Array.Resize(ref stack, (pos + 1) * 2);
             StackPush(ref stack, ref pos, arg0, arg1);
         }
-
-         /// <summary>
-         /// Cached <see cref="SearchValues{T}"/> for the set of string prefixes to search for in the pattern.
-         /// </summary>
-         internal static readonly SearchValues<string> s_indexOfString_VID__Ordinal = SearchValues.Create(["VID_"], StringComparison.Ordinal);
     }
 }

@@ -5,6 +5,14 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 
+namespace QuaviLin.Detections
+{
+    internal static partial class Analyse
+    {
+        private static partial Regex RegexVidPid() => System.Text.RegularExpressions.Generated.UsbIdRegex.Instance;
+    }
+}
+
 namespace System.Text.RegularExpressions.Generated
 {
     using P = RegexRuntime;
@@ -27,6 +35,7 @@ namespace System.Text.RegularExpressions.Generated
             internalMatchTimeout = P.s_defaultTimeout;
             factory = new RunnerFactory();
             capsize = 3;
+            InitializeReferences();
         }
 
         /// <summary>Provides a factory for creating <see cref="RegexRunner"/> instances to be used by methods on <see cref="Regex"/>.</summary>
@@ -37,22 +46,20 @@ namespace System.Text.RegularExpressions.Generated
             /// <summary>Provides the runner that contains the custom logic implementing the specified regular expression.</summary>
             private sealed class Runner : RegexRunner
             {
-                /// <summary>Scan the <paramref name="inputSpan"/> starting from <c>base.runtextstart</c> for the next match.</summary>
-                /// <param name="inputSpan">The text being scanned by the regular expression.</param>
-                protected override void Scan(ReadOnlySpan<char> inputSpan)
-                {
-                    while (TryFindNextPossibleStartingPosition(inputSpan) &&
-                           !TryMatchAtCurrentPosition(inputSpan) &&
-                           runtextpos != inputSpan.Length)
-                    {
-                        runtextpos++;
+                /// <summary>net48 : le moteur appelle FindFirstChar puis Go depuis base.runtextpos.</summary>
+                protected override bool FindFirstChar() => TryFindNextPossibleStartingPosition(runtext.AsSpan(0, runtextend));
 
-                        if (P.s_hasTimeout)
-                        {
-                            CheckTimeout();
-                        }
+                protected override void Go()
+                {
+                    TryMatchAtCurrentPosition(runtext.AsSpan(0, runtextend));
+                    if (P.s_hasTimeout)
+                    {
+                        CheckTimeout();
                     }
                 }
+
+                // La pile de retour arrière grandit à la demande (StackPush).
+                protected override void InitTrackCount() => runtrackcount = 2;
 
                 /// <summary>Search <paramref name="inputSpan"/> starting from base.runtextpos for the next location a match could possibly start.</summary>
                 /// <param name="inputSpan">The text being scanned by the regular expression.</param>
@@ -63,7 +70,7 @@ namespace System.Text.RegularExpressions.Generated
                     if (pos <= inputSpan.Length - 8)
                     {
                         // The pattern is anchored by a literal string. Find the next occurrence.
-                        int i = inputSpan.Slice(pos).IndexOfAny(P.s_indexOfString_VID__Ordinal);
+                        int i = inputSpan.Slice(pos).IndexOf("VID_".AsSpan());
 
                         // If we find the literal, we're done.  Otherwise, this input doesn't contain a possible match.
                         if (i >= 0)
