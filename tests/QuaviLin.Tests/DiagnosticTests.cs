@@ -21,6 +21,7 @@ public class DiagnosticTests
             Assert.StartsWith($"QuaviLin {Config.Version} (build {Config.Build})", lignes[0]);
             foreach (var nom in new[] { "Administrateur", "Processus", "Fenetres", "Peripheriques", "Pilotes", "SecureBoot", "Vpn", "Capture", "Processus+Fenetres (2e passage)" })
                 Assert.Contains(lignes, l => l.StartsWith(nom + " "));
+            Assert.DoesNotContain(lignes, l => l.Contains("ERREUR"));
             Assert.Contains("#1 uac-test-triche.exe", lignes.First(l => l.StartsWith("Processus (")));
         }
         finally
