@@ -43,7 +43,7 @@ sealed class FenetrePrincipale : Form
 
     public FenetrePrincipale(string? avertissement)
     {
-        Text = "QuaviLin 1.3.0";
+        Text = "QuaviLin " + Config.Version;
         Icon = SystemIcons.Shield;
         Width = 880; Height = 480; MinimumSize = new Size(480, 360);
         StartPosition = FormStartPosition.CenterScreen;
@@ -113,7 +113,7 @@ sealed class FenetrePrincipale : Form
 
             var demande = demandeJson?["demande"]?.GetValue<string>() ?? throw new ErreurApi("Réponse inattendue du serveur.");
             var code = demandeJson?["code"]?.GetValue<string>() ?? "????";
-            urlConnexion = "https://tournoi.example/anticheat/connexion?demande=" + Uri.EscapeDataString(demande);
+            urlConnexion = Config.PageAntiCheat + "/connexion?demande=" + Uri.EscapeDataString(demande);
 
             codeVerif.Text = code;
             AfficherAttente(true);

@@ -30,22 +30,22 @@ internal sealed class Api : IDisposable
     {
         http = new HttpClient
         {
-            BaseAddress = new Uri("https://supabase-project.example".TrimEnd('/') + "/"),
+            BaseAddress = new Uri(Config.SupabaseUrl.TrimEnd('/') + "/"),
             Timeout = TimeSpan.FromSeconds(20),
         };
-        http.DefaultRequestHeaders.Add("apikey", "SUPABASE_PUBLISHABLE_KEY");
+        http.DefaultRequestHeaders.Add("apikey", Config.ClePublique);
         // Anciennes cles anon (JWT) acceptees aussi en Bearer.
-        if ("SUPABASE_PUBLISHABLE_KEY".StartsWith("eyJ"))
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "SUPABASE_PUBLISHABLE_KEY");
-        http.DefaultRequestHeaders.UserAgent.ParseAdd("QuaviLin/1.3.0");
+        if (Config.ClePublique.StartsWith("eyJ"))
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Config.ClePublique);
+        http.DefaultRequestHeaders.UserAgent.ParseAdd("QuaviLin/" + Config.Version);
 
         // Timeout plus court (8 s contre 20 s sur la voie base) : le relais est un chemin secondaire remplaçable.
         relais = new HttpClient
         {
-            BaseAddress = new Uri("https://ac.nova-arena.example".TrimEnd('/') + "/"),
+            BaseAddress = new Uri(Config.RelaisUrl.TrimEnd('/') + "/"),
             Timeout = TimeSpan.FromSeconds(8),
         };
-        relais.DefaultRequestHeaders.UserAgent.ParseAdd("QuaviLin/1.3.0");
+        relais.DefaultRequestHeaders.UserAgent.ParseAdd("QuaviLin/" + Config.Version);
     }
 
     // Appelle une RPC : retourne null (reponse 204) ou le JSON de reponse.

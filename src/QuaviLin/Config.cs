@@ -7,9 +7,11 @@ internal static class Config
 
     public const int ConsentementVersion = 2;
 
-    public const string SiteUrl = "https://site-tournoi.example";
-    public const string PageAntiCheat = SiteUrl + "/anticheat";
-    public const string RelaisUrl = "https://relais-tournoi.example";
+    // Adresses des serveurs : QUAVILIN_SITE_URL, QUAVILIN_RELAIS_URL et QUAVILIN_SUPABASE_URL
+    // les pointent ailleurs (ex. le stand-in local de stubs/serveur).
+    public static string SiteUrl => Adresse("QUAVILIN_SITE_URL", "https://site-tournoi.example");
+    public static string PageAntiCheat => SiteUrl + "/anticheat";
+    public static string RelaisUrl => Adresse("QUAVILIN_RELAIS_URL", "https://relais-tournoi.example");
 
     public const int IntervalleHeartbeat = 30;
     public const int IntervalleProcessus = 45;
@@ -19,6 +21,9 @@ internal static class Config
     public const int CaptureMinSecondes = 120;
     public const int CaptureMaxSecondes = 300;
 
-    public const string SupabaseUrl = "https://projet-supabase.example";
+    public static string SupabaseUrl => Adresse("QUAVILIN_SUPABASE_URL", "https://projet-supabase.example");
     public const string ClePublique = "SUPABASE_PUBLISHABLE_KEY";
+
+    private static string Adresse(string variable, string defaut) =>
+        Environment.GetEnvironmentVariable(variable) is { Length: > 0 } v ? v.TrimEnd('/') : defaut;
 }

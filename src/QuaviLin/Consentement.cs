@@ -43,7 +43,7 @@ Détails complets : https://nova-arena.example/anticheat";
         {
             if (!File.Exists(Fichier)) return false;
             using var doc = JsonDocument.Parse(File.ReadAllText(Fichier));
-            return doc.RootElement.GetProperty("version").GetInt32() >= 2;
+            return doc.RootElement.GetProperty("version").GetInt32() >= Config.ConsentementVersion;
         }
         catch { return false; }
     }
@@ -51,7 +51,7 @@ Détails complets : https://nova-arena.example/anticheat";
     public static void Enregistrer()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Fichier)!);
-        File.WriteAllText(Fichier, JsonSerializer.Serialize(new { version = 2, horodatage = DateTime.UtcNow }));
+        File.WriteAllText(Fichier, JsonSerializer.Serialize(new { version = Config.ConsentementVersion, horodatage = DateTime.UtcNow }));
     }
 
     // Boite de dialogue de consentement : texte visible, boutons J'accepte / Je refuse.

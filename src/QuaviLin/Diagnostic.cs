@@ -23,7 +23,7 @@ internal static class Diagnostic
         };
 
         var Report = new StringBuilder();
-        Report.AppendLine($"QuaviLin 1.3.0 (build 5) - diagnostic {DateTime.Now}");
+        Report.AppendLine($"QuaviLin {Config.Version} (build {Config.Build}) - diagnostic {DateTime.Now}");
         Report.AppendLine("Administrateur : " + new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator));
 
         void Record(string nom, Func<object?> f)

@@ -229,8 +229,8 @@ internal sealed partial class PageMatchs : UserControl
 
     // Même page que le site pour chaque contexte.
     private static string Adresse(Match m) => m.Contexte == "gather"
-        ? "https://tournoi.example/gather"
-        : "https://tournoi.example/rencontre/" + Uri.EscapeDataString(m.Id);
+        ? Config.SiteUrl + "/gather"
+        : Config.SiteUrl + "/rencontre/" + Uri.EscapeDataString(m.Id);
 
     // La ligne du bouton sous le pointeur, s'il y en a un.
     private ListViewItem? BoutonSous(Point p)

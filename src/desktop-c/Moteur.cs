@@ -44,21 +44,21 @@ internal sealed class Moteur
 
                 if (maintenant >= prochainRefreshSig)
                 {
-                    prochainRefreshSig = maintenant.AddSeconds(1800);
+                    prochainRefreshSig = maintenant.AddSeconds(Config.IntervalleSignatures);
                     await ChargerSignatures(stop);
                 }
 
                 if (maintenant >= prochaineMachine)
                 {
-                    prochaineMachine = maintenant.AddSeconds(30);
+                    prochaineMachine = maintenant.AddSeconds(Config.IntervalleHeartbeat);
                     secureBoot = Analyse.SecureBoot();
                     vpn = Analyse.Vpn();
                     var reponse = await co.Battement(new { jeton = cp, machine = new { secure_boot = secureBoot, vpn = vpn != null } }, stop);
                     bool enMatchActuel = reponse?["en_match"]?.GetValue<bool>() ?? false;
                     string? contexte = reponse?["contexte"]?.GetValue<string>();
-                    if ((reponse?["version_min"]?.GetValue<int>() ?? 0) > 5)
+                    if ((reponse?["version_min"]?.GetValue<int>() ?? 0) > Version.Numero)
                     {
-                        SessionTerminee?.Invoke("Cette version est trop ancienne : télécharge la nouvelle version sur https://portail-tournoi.example/anticheat");
+                        SessionTerminee?.Invoke("Cette version est trop ancienne : télécharge la nouvelle version sur " + Config.PageAntiCheat);
                         break;
                     }
                     if (enMatchActuel != enMatch)
@@ -74,7 +74,7 @@ internal sealed class Moteur
 
                 if (maintenant >= prochaineApps)
                 {
-                    prochaineApps = maintenant.AddSeconds(45);
+                    prochaineApps = maintenant.AddSeconds(Config.IntervalleProcessus);
                     var sigs = signatures;
                     var dets = detections;
                     var resultat = await Task.Run(() =>
@@ -89,7 +89,7 @@ internal sealed class Moteur
 
                 if (maintenant >= prochainMateriel)
                 {
-                    prochainMateriel = maintenant.AddSeconds(180);
+                    prochainMateriel = maintenant.AddSeconds(Config.IntervalleMateriel);
                     var sigs = signatures;
                     var dets = detections;
                     var resultat = await Task.Run(() =>
@@ -127,7 +127,7 @@ internal sealed class Moteur
         }
     }
 
-    private DateTime ProchaineCapture(DateTime depuis) => depuis.AddSeconds(hasard.Next(120, 301));
+    private DateTime ProchaineCapture(DateTime depuis) => depuis.AddSeconds(hasard.Next(Config.CaptureMinSecondes, Config.CaptureMaxSecondes + 1));
 
     private async Task ChargerSignatures(CancellationToken stop)
     {

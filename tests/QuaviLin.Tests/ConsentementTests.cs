@@ -7,9 +7,7 @@ public class ConsentementTests
     public void EnregistreRelu_VersionAncienneRedemandee()
     {
         var dossier = Path.Combine(Path.GetTempPath(), "quavilin-tests-" + Guid.NewGuid());
-        var avant = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dossier);
-        try
+        using (Banc.Variable("XDG_CONFIG_HOME", dossier))
         {
             Assert.False(Consentement.DejaAccepte());
             Consentement.Enregistrer();
@@ -20,10 +18,6 @@ public class ConsentementTests
             File.WriteAllText(fichier, "{\"version\":1}");
             Assert.False(Consentement.DejaAccepte());
         }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", avant);
-            Directory.Delete(dossier, true);
-        }
+        Directory.Delete(dossier, true);
     }
 }

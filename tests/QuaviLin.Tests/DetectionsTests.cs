@@ -8,11 +8,12 @@ public class DetectionsTests
     [Fact]
     public void Fenetres_TitreDUneFenetreAffichee()
     {
-        using var fenetre = new Form { Text = "Explorateur de fichiers — test" };
-        fenetre.Show();
-        Application.DoEvents();
+        var fin = Banc.Lancer(() => Application.Run(new Form { Text = "Explorateur de fichiers — test" }));
+        var fenetre = Banc.Fenetre("Explorateur de fichiers — test");
 
         var trouvees = Analyse.Fenetres([new(3, "fenetre", "explorateur"), new(9, "fenetre", "Cheat Engine")]);
+        Banc.Sur(fenetre, () => { fenetre.Close(); return true; });
+        Assert.True(fin.Wait(10000));
 
         Assert.Equal("Explorateur de fichiers — test", Assert.Single(trouvees, d => d.SignatureId == 3).Valeur);
         Assert.DoesNotContain(trouvees, d => d.SignatureId == 9);

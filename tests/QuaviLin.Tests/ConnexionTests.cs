@@ -1,0 +1,28 @@
+using System.Reflection;
+
+namespace QuaviLin.Tests;
+
+// J4 : « Se connecter via le site », autorisation sur la page du site, surveillance lancée.
+public class ConnexionTests
+{
+    [Fact]
+    public async Task DemandeAutoriseeSurLeSite()
+    {
+        // Pas de match ouvert : fermer ne demande pas de confirmation.
+        using var admin = Banc.Regler(Banc.Admin.Replace("\"date\": null, \"selectionne\": true", "\"date\": null, \"selectionne\": false"));
+        var fin = Banc.Lancer(() => Application.Run(new FenetrePrincipale(null)));
+        var fenetre = Banc.Fenetre("QuaviLin " + Config.Version);
+        Banc.Cliquer(fenetre, "Se connecter via le site");
+
+        var url = Banc.Attendre(() => Banc.Sur(fenetre, () => typeof(FenetrePrincipale)
+            .GetField("urlConnexion", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(fenetre) as string), "la page de connexion");
+        Assert.StartsWith(Config.PageAntiCheat + "/connexion?demande=", url);
+        Assert.Contains("Code de vérification", Banc.Journal(fenetre));
+        await Banc.Autoriser(Uri.UnescapeDataString(url.Substring(url.IndexOf('=') + 1)), "Testeur");
+
+        Banc.Attendre(() => Banc.Journal(fenetre) is var j && j.Contains("Connecté en tant que Testeur.") ? j : null, "la connexion");
+        Banc.Attendre(() => Banc.Journal(fenetre) is var j && j.Contains("Liste des signatures chargée (1).") ? j : null, "la surveillance");
+        Banc.Sur(fenetre, () => { fenetre.Close(); return true; });
+        Assert.True(fin.Wait(10000));
+    }
+}
