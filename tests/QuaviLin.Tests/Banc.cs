@@ -43,6 +43,15 @@ internal static class Banc
         public void Dispose() => rendre();
     }
 
+    // Un programme de la liste de signatures qui tourne : une copie de sleep nommée uac-test-triche.
+    public static IDisposable Triche()
+    {
+        var dossier = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "quavilin-tests-" + Guid.NewGuid())).FullName;
+        File.Copy("/bin/sleep", Path.Combine(dossier, "uac-test-triche"));
+        var processus = System.Diagnostics.Process.Start(Path.Combine(dossier, "uac-test-triche"), "60")!;
+        return new Rendu(() => { processus.Kill(); processus.Dispose(); Directory.Delete(dossier, true); });
+    }
+
     // Le joueur clique « Autoriser » sur la page de connexion du site.
     public static async Task Autoriser(string demande, string pseudo)
     {

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Reflection;
 using QuaviLin.Detections;
 
@@ -7,7 +6,7 @@ namespace QuaviLin.Tests;
 // J5, J7, J8 : le moteur de surveillance contre le stand-in.
 public class MoteurTests
 {
-    // Lance le moteur jusqu'à son arrêt (ou la durée donnée) ; retourne son journal.
+    // Lance le moteur jusqu'à son arrêt (ou la durée donnée) ; retourne son journal, ses arrêts et ses états de match.
     private static async Task<(List<string> journal, List<string> arrets, List<string?> matchs)> Executer(Moteur moteur, int secondes)
     {
         var journal = new List<string>();
@@ -25,31 +24,21 @@ public class MoteurTests
     public async Task Surveillance_SignaleUneFoisEtAfficheLeMatch()
     {
         using var admin = Banc.Regler(Banc.Admin);
-        var dossier = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "quavilin-tests-" + Guid.NewGuid())).FullName;
-        File.Copy("/bin/sleep", Path.Combine(dossier, "uac-test-triche"));
-        using var triche = Process.Start(Path.Combine(dossier, "uac-test-triche"), "60")!;
-        try
-        {
-            using var api = new Api();
-            var moteur = new Moteur(api, await Banc.Session(api, "Surveille"));
-            var (journal, arrets, matchs) = await Executer(moteur, 8);
+        using var triche = Banc.Triche();
+        using var api = new Api();
+        var moteur = new Moteur(api, await Banc.Session(api, "Surveille"));
+        var (journal, arrets, matchs) = await Executer(moteur, 8);
 
-            Assert.Empty(arrets);
-            Assert.Contains("Liste des signatures chargée (1).", journal);
-            Assert.Equal("ladder", matchs.First());
-            Assert.Contains("Match en cours détecté (ladder) : captures d'écran activées.", journal);
-            Assert.Single(journal, "Signalé : uac-test-triche.exe");
+        Assert.Empty(arrets);
+        Assert.Contains("Liste des signatures chargée (1).", journal);
+        Assert.Equal("ladder", matchs.First());
+        Assert.Contains("Match en cours détecté (ladder) : captures d'écran activées.", journal);
+        Assert.Single(journal, "Signalé : uac-test-triche.exe");
 
-            // La même détection dans les 30 minutes n'est pas renvoyée.
-            var signaler = typeof(Moteur).GetMethod("Signaler", BindingFlags.NonPublic | BindingFlags.Instance)!;
-            await (Task)signaler.Invoke(moteur, [new List<Detection> { new("signature", 1, "uac-test-triche.exe") }, CancellationToken.None]);
-            Assert.Single(journal, "Signalé : uac-test-triche.exe");
-        }
-        finally
-        {
-            triche.Kill();
-            Directory.Delete(dossier, true);
-        }
+        // La même détection dans les 30 minutes n'est pas renvoyée.
+        var signaler = typeof(Moteur).GetMethod("Signaler", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        await (Task)signaler.Invoke(moteur, [new List<Detection> { new("signature", 1, "uac-test-triche.exe") }, CancellationToken.None]);
+        Assert.Single(journal, "Signalé : uac-test-triche.exe");
     }
 
     [Fact]
