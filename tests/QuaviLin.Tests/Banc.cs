@@ -119,13 +119,16 @@ internal static class Banc
 
     public static T Sur<T>(Control c, Func<T> f) => (T)c.Invoke(f);
 
+    public static void Sur(Control c, Action a) => c.Invoke(a);
+
     public static IEnumerable<Control> Controles(Control c) => c.Controls.Cast<Control>().SelectMany(e => Controles(e).Prepend(e));
 
     public static string Journal(Form f) => Sur(f, () => string.Join("\n", Controles(f).OfType<ListBox>().Single().Items.Cast<string>()));
 
-    public static void Cliquer(Control racine, string texte) => Sur(racine, () =>
-    {
-        Controles(racine).OfType<Button>().Single(b => b.Text == texte).PerformClick();
-        return true;
-    });
+    // Attend une ligne du journal de la fenêtre principale ; retourne tout le journal.
+    public static string AttendreJournal(Form f, string texte) =>
+        Attendre(() => Journal(f) is var j && j.Contains(texte) ? j : null, "« " + texte + " » au journal");
+
+    public static void Cliquer(Control racine, string texte) =>
+        Sur(racine, () => Controles(racine).OfType<Button>().Single(b => b.Text == texte).PerformClick());
 }

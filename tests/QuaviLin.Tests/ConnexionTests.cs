@@ -20,9 +20,9 @@ public class ConnexionTests
         Assert.Contains("Code de vérification", Banc.Journal(fenetre));
         await Banc.Autoriser(Uri.UnescapeDataString(url.Substring(url.IndexOf('=') + 1)), "Testeur");
 
-        Banc.Attendre(() => Banc.Journal(fenetre) is var j && j.Contains("Connecté en tant que Testeur.") ? j : null, "la connexion");
-        Banc.Attendre(() => Banc.Journal(fenetre) is var j && j.Contains("Liste des signatures chargée (1).") ? j : null, "la surveillance");
-        Banc.Sur(fenetre, () => { fenetre.Close(); return true; });
+        Banc.AttendreJournal(fenetre, "Connecté en tant que Testeur.");
+        Banc.AttendreJournal(fenetre, "Liste des signatures chargée (1).");
+        Banc.Sur(fenetre, fenetre.Close);
         Assert.True(fin.Wait(10000));
     }
 }

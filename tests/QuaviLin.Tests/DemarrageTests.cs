@@ -26,7 +26,7 @@ public class DemarrageTests
         {
             var thread = Demarrer();
             var avertissement = Banc.Fenetre("Mise à jour obligatoire");
-            Banc.Sur(avertissement, () => { avertissement.Close(); return true; });
+            Banc.Sur(avertissement, avertissement.Close);
             Assert.True(thread.Join(10000));
             Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f.Text == titre);
         }
@@ -46,8 +46,8 @@ public class DemarrageTests
     private static string Fermer(Thread thread, string titre)
     {
         var fenetre = Banc.Fenetre(titre);
-        var journal = Banc.Attendre(() => Banc.Journal(fenetre) is var j && j.Contains("Programme démarré") ? j : null, "le journal");
-        Banc.Sur(fenetre, () => { fenetre.Close(); return true; });
+        var journal = Banc.AttendreJournal(fenetre, "Programme démarré");
+        Banc.Sur(fenetre, fenetre.Close);
         Assert.True(thread.Join(10000));
         return journal;
     }

@@ -12,7 +12,7 @@ public class DetectionsTests
         var fenetre = Banc.Fenetre("Explorateur de fichiers — test");
 
         var trouvees = Analyse.Fenetres([new(3, "fenetre", "explorateur"), new(9, "fenetre", "Cheat Engine")]);
-        Banc.Sur(fenetre, () => { fenetre.Close(); return true; });
+        Banc.Sur(fenetre, fenetre.Close);
         Assert.True(fin.Wait(10000));
 
         Assert.Equal("Explorateur de fichiers — test", Assert.Single(trouvees, d => d.SignatureId == 3).Valeur);

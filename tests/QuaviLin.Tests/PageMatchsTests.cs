@@ -24,7 +24,7 @@ public class PageMatchsTests
         string[]? Attendre(string quoi, Func<string[], bool> condition) =>
             Banc.Attendre(() => Lignes() is var l && condition(l) ? l : null, quoi);
 
-        Banc.Sur(fenetre, () => { page!.Connecter(jeton); return true; });
+        Banc.Sur(fenetre, () => page!.Connecter(jeton));
         var lignes = Attendre("la liste", l => l.Length == 3)!;
         Assert.Equal("En cours | Ladder ouvert | Ladder 2v2 | À jouer maintenant | Voir le match", lignes[0]);
         Assert.EndsWith("| Cup programmée | Cup 4v4 | Programmé | Voir le match", lignes[1]);
@@ -43,12 +43,12 @@ public class PageMatchsTests
         fenetre.BeginInvoke(() => choisir.Invoke(page, ["m-3"]));
         var refus = Banc.Fenetre("QuaviLin");
         Assert.Equal("Tu n'es pas sélectionné pour ce match.", Banc.Message(refus));
-        Banc.Sur(refus, () => { refus.Close(); return true; });
+        Banc.Sur(refus, refus.Close);
 
         // Sans session : invitation à se connecter.
-        Banc.Sur(fenetre, () => { page!.Connecter(null); return true; });
+        Banc.Sur(fenetre, () => page!.Connecter(null));
         Assert.Contains("Connecte-toi", Banc.Sur(fenetre, () => string.Join(" ", Banc.Controles(page!).OfType<Label>().Select(l => l.Text))));
-        Banc.Sur(fenetre, () => { fenetre.Close(); return true; });
+        Banc.Sur(fenetre, fenetre.Close);
         Assert.True(fin.Wait(10000));
         api.Dispose();
     }
