@@ -44,8 +44,9 @@ internal sealed class Moteur
 
                 if (maintenant >= prochainRefreshSig)
                 {
-                    prochainRefreshSig = maintenant.AddSeconds(Config.IntervalleSignatures);
+                    prochainRefreshSig = maintenant.AddSeconds(30);
                     await ChargerSignatures(stop);
+                    prochainRefreshSig = maintenant.AddSeconds(Config.IntervalleSignatures);
                 }
 
                 if (maintenant >= prochaineMachine)
@@ -150,7 +151,6 @@ internal sealed class Moteur
         {
             var cle = $"{d.Type}|{d.SignatureId}|{d.Valeur}";
             if (dejaSignale.TryGetValue(cle, out var dernier) && maintenant - dernier < TimeSpan.FromMinutes(30)) continue;
-            dejaSignale[cle] = maintenant;
             nouvelles.Add(d);
         }
         if (nouvelles.Count == 0) return;
@@ -167,6 +167,7 @@ internal sealed class Moteur
         await co.Rpc("ac_signaler", new { jeton = cp, detections = tableau }, stop);
         foreach (var d in nouvelles)
         {
+            dejaSignale[$"{d.Type}|{d.SignatureId}|{d.Valeur}"] = maintenant;
             Journal?.Invoke(d.Type switch
             {
                 "secure_boot" => "Signalé : Secure Boot désactivé.",

@@ -39,6 +39,39 @@ public class MoteurTests
         var signaler = typeof(Moteur).GetMethod("Signaler", BindingFlags.NonPublic | BindingFlags.Instance)!;
         await (Task)signaler.Invoke(moteur, [new List<Detection> { new("signature", 1, "uac-test-triche.exe") }, CancellationToken.None]);
         Assert.Single(journal, "Signalé : uac-test-triche.exe");
+
+        // Un envoi qui échoue ne compte pas : la détection part au suivant.
+        var vpn = new List<Detection> { new("vpn", null, "tun0") };
+        using (var coupee = Coupee())
+        {
+            Co.SetValue(moteur, coupee);
+            await Assert.ThrowsAnyAsync<Exception>(() => (Task)signaler.Invoke(moteur, [vpn, CancellationToken.None]));
+        }
+        Co.SetValue(moteur, api);
+        await (Task)signaler.Invoke(moteur, [vpn, CancellationToken.None]);
+        Assert.Contains("Signalé : VPN / adaptateur virtuel actif (tun0).", journal);
+    }
+
+    [Fact]
+    public async Task Signatures_RechargeesApresUneCoupure()
+    {
+        using var admin = Banc.Regler(Banc.Admin);
+        using var api = new Api();
+        using var coupee = Coupee();
+        var moteur = new Moteur(coupee, await Banc.Session(api, "Coupure"));
+        _ = Task.Delay(2000).ContinueWith(_ => Co.SetValue(moteur, api)); // la connexion revient
+        var (journal, _, _) = await Executer(moteur, 35);
+        Assert.Contains("Liste des signatures chargée (1).", journal);
+    }
+
+    // Le champ du moteur qui tient sa connexion, et une connexion qui ne joint rien.
+    private static readonly FieldInfo Co = typeof(Moteur).GetField("co", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+    private static Api Coupee()
+    {
+        using (Banc.Variable("QUAVILIN_SUPABASE_URL", "http://127.0.0.1:1"))
+        using (Banc.Variable("QUAVILIN_RELAIS_URL", "http://127.0.0.1:1"))
+            return new Api();
     }
 
     [Fact]
