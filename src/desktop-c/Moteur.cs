@@ -149,7 +149,7 @@ internal sealed class Moteur
         var nouvelles = new List<Detection>();
         foreach (var d in detections.DistinctBy(d => (d.Type, d.SignatureId, d.Valeur)))
         {
-            var cle = $"{d.Type}|{d.SignatureId}|{d.Valeur}";
+            var cle = Cle(d);
             if (dejaSignale.TryGetValue(cle, out var dernier) && maintenant - dernier < TimeSpan.FromMinutes(30)) continue;
             nouvelles.Add(d);
         }
@@ -167,7 +167,7 @@ internal sealed class Moteur
         await co.Rpc("ac_signaler", new { jeton = cp, detections = tableau }, stop);
         foreach (var d in nouvelles)
         {
-            dejaSignale[$"{d.Type}|{d.SignatureId}|{d.Valeur}"] = maintenant;
+            dejaSignale[Cle(d)] = maintenant;
             Journal?.Invoke(d.Type switch
             {
                 "secure_boot" => "Signalé : Secure Boot désactivé.",
@@ -176,6 +176,9 @@ internal sealed class Moteur
             });
         }
     }
+
+    // Clé d'une détection dans dejaSignale.
+    private static string Cle(Detection d) => $"{d.Type}|{d.SignatureId}|{d.Valeur}";
 
     private async Task EnvoyerCapture(CancellationToken stop)
     {
