@@ -44,6 +44,8 @@ public class PageMatchsTests
         var refus = Banc.Fenetre("QuaviLin");
         Assert.Equal("Tu n'es pas sélectionné pour ce match.", Banc.Message(refus));
         Banc.Sur(refus, refus.Close);
+        // Comme l'utilisateur, on attend la fin de la boîte (Choisir recharge alors la liste) avant de fermer la fenêtre.
+        Banc.Attendre(() => Banc.Sur(fenetre, () => Banc.Controles(page!).OfType<Button>().Single(b => b.Text == "Actualiser").Enabled) ? "" : null, "la fin du refus");
 
         // Sans session : invitation à se connecter.
         Banc.Sur(fenetre, () => page!.Connecter(null));
