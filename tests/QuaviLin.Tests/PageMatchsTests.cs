@@ -23,6 +23,8 @@ public class PageMatchsTests
             .Select(i => string.Join(" | ", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))).ToArray());
         string[]? Attendre(string quoi, Func<string[], bool> condition) =>
             Banc.Attendre(() => Lignes() is var l && condition(l) ? l : null, quoi);
+        void AttendreBouton(string texte) =>
+            Banc.Attendre(() => Banc.Sur(fenetre, () => Banc.Controles(page!).OfType<Button>().Single(b => b.Text == texte).Enabled) ? "" : null, "« " + texte + " » actif");
 
         Banc.Sur(fenetre, () => page!.Connecter(jeton));
         var lignes = Attendre("la liste", l => l.Length == 3)!;
@@ -32,7 +34,7 @@ public class PageMatchsTests
 
         // « Jouer ce match » sur la cup, puis « Détection automatique ».
         Banc.Sur(liste, () => liste.Items[1].Selected = true);
-        Banc.Attendre(() => Banc.Sur(fenetre, () => Banc.Controles(page!).OfType<Button>().Single(b => b.Text == "Jouer ce match").Enabled) ? "" : null, "le bouton");
+        AttendreBouton("Jouer ce match");
         Banc.Cliquer(page!, "Jouer ce match");
         Attendre("le match choisi", l => l[1].Contains("✓ Choisi"));
         Banc.Cliquer(page!, "Détection automatique");
@@ -45,7 +47,7 @@ public class PageMatchsTests
         Assert.Equal("Tu n'es pas sélectionné pour ce match.", Banc.Message(refus));
         Banc.Sur(refus, refus.Close);
         // Comme l'utilisateur, on attend la fin de la boîte (Choisir recharge alors la liste) avant de fermer la fenêtre.
-        Banc.Attendre(() => Banc.Sur(fenetre, () => Banc.Controles(page!).OfType<Button>().Single(b => b.Text == "Actualiser").Enabled) ? "" : null, "la fin du refus");
+        AttendreBouton("Actualiser");
 
         // Sans session : invitation à se connecter.
         Banc.Sur(fenetre, () => page!.Connecter(null));
