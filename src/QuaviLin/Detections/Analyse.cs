@@ -171,7 +171,7 @@ internal static partial class Analyse
         catch { return null; }
     }
 
-    // GeneratedRegex(@"VID_([0-9A-F]{4})(?:&PID_([0-9A-F]{4}))?") : UsbIdRegex (p_QuaviLin/generated), net48 n'a pas le générateur.
+    // GeneratedRegex(@"VID_([0-9A-F]{4})(?:&PID_([0-9A-F]{4}))?") : UsbIdRegex (UsbIdRegex.cs), net48 n'a pas le générateur.
     private static partial Regex RegexVidPid();
 
     private static List<string> IdentifiantsPeripheriques()
