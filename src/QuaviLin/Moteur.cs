@@ -9,8 +9,8 @@ internal sealed class Moteur
     public event Action<bool, string?>? EtatMatch;
     public event Action<string>? SessionTerminee;
 
-    private Api co;
-    private string cp;
+    private Api api;
+    private string jeton;
     private readonly Random hasard;
     private List<Signature> signatures;
     private readonly Dictionary<string, DateTime> dejaSignale;
@@ -18,8 +18,8 @@ internal sealed class Moteur
 
     public Moteur(Api api, string jeton)
     {
-        co = api;
-        cp = jeton;
+        this.api = api;
+        this.jeton = jeton;
         hasard = new Random();
         signatures = new List<Signature>();
         dejaSignale = new Dictionary<string, DateTime>();
@@ -54,7 +54,7 @@ internal sealed class Moteur
                     prochaineMachine = maintenant.AddSeconds(Config.IntervalleHeartbeat);
                     secureBoot = Analyse.SecureBoot();
                     vpn = Analyse.Vpn();
-                    var reponse = await co.Battement(new { jeton = cp, machine = new { secure_boot = secureBoot, vpn = vpn != null } }, stop);
+                    var reponse = await api.Battement(new { jeton, machine = new { secure_boot = secureBoot, vpn = vpn != null } }, stop);
                     bool enMatchActuel = reponse?["en_match"]?.GetValue<bool>() ?? false;
                     string? contexte = reponse?["contexte"]?.GetValue<string>();
                     if ((reponse?["version_min"]?.GetValue<int>() ?? 0) > Version.Numero)
@@ -77,7 +77,6 @@ internal sealed class Moteur
                 {
                     prochaineApps = maintenant.AddSeconds(Config.IntervalleProcessus);
                     var sigs = signatures;
-                    var dets = detections;
                     var resultat = await Task.Run(() =>
                     {
                         var r = new List<Detection>();
@@ -85,14 +84,13 @@ internal sealed class Moteur
                         r.AddRange(Analyse.Fenetres(sigs));
                         return r;
                     }, stop);
-                    dets.AddRange(resultat);
+                    detections.AddRange(resultat);
                 }
 
                 if (maintenant >= prochainMateriel)
                 {
                     prochainMateriel = maintenant.AddSeconds(Config.IntervalleMateriel);
                     var sigs = signatures;
-                    var dets = detections;
                     var resultat = await Task.Run(() =>
                     {
                         var r = new List<Detection>();
@@ -100,7 +98,7 @@ internal sealed class Moteur
                         r.AddRange(Analyse.Pilotes(sigs));
                         return r;
                     }, stop);
-                    dets.AddRange(resultat);
+                    detections.AddRange(resultat);
                 }
 
                 await Signaler(detections, stop);
@@ -120,8 +118,7 @@ internal sealed class Moteur
             catch (Exception ex)
             {
                 Journal?.Invoke("Problème de connexion, nouvel essai dans 30 s (" + ex.Message + ")");
-                var maintenant = DateTime.UtcNow;
-                prochaineMachine = maintenant.AddSeconds(30);
+                prochaineMachine = DateTime.UtcNow.AddSeconds(30);
             }
 
             try { await Task.Delay(1000, stop); } catch (OperationCanceledException) { break; }
@@ -132,7 +129,7 @@ internal sealed class Moteur
 
     private async Task ChargerSignatures(CancellationToken stop)
     {
-        JsonNode? r = await co.Rpc("ac_signatures_client", new { jeton = cp }, stop);
+        JsonNode? r = await api.Rpc("ac_signatures_client", new { jeton }, stop);
         var liste = new List<Signature>();
         foreach (var el in r?.AsArray() ?? new JsonArray())
         {
@@ -164,7 +161,7 @@ internal sealed class Moteur
                 ["valeur"] = d.Valeur
             });
         }
-        await co.Rpc("ac_signaler", new { jeton = cp, detections = tableau }, stop);
+        await api.Rpc("ac_signaler", new { jeton, detections = tableau }, stop);
         foreach (var d in nouvelles)
         {
             dejaSignale[Cle(d)] = maintenant;
@@ -182,21 +179,21 @@ internal sealed class Moteur
 
     private async Task EnvoyerCapture(CancellationToken stop)
     {
-        JsonNode? chemin = await co.Rpc("ac_preparer_capture", new { jeton = cp }, stop);
-        if (chemin?.GetValueKind() != System.Text.Json.JsonValueKind.String) return;
-        string chemin2 = chemin.GetValue<string>();
+        JsonNode? reponse = await api.Rpc("ac_preparer_capture", new { jeton }, stop);
+        if (reponse?.GetValueKind() != System.Text.Json.JsonValueKind.String) return;
+        string chemin = reponse.GetValue<string>();
         byte[]? jpeg;
         try { jpeg = Detections.Capture.Prendre(); }
         catch (Exception ex) { Journal?.Invoke("Capture impossible : " + ex.Message); return; }
         if (jpeg == null) return;
-        await co.EnvoyerCapture(chemin2, jpeg, stop);
-        await co.Rpc("ac_capture_envoyee", new { jeton = cp, chemin = chemin2, taille = jpeg.Length }, stop);
+        await api.EnvoyerCapture(chemin, jpeg, stop);
+        await api.Rpc("ac_capture_envoyee", new { jeton, chemin, taille = jpeg.Length }, stop);
         Journal?.Invoke($"Capture d'écran envoyée ({jpeg.Length / 1024} Ko).");
     }
 
     public async Task Fermer()
     {
         using var delai = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-        try { await co.Rpc("ac_fermer_session", new { jeton = cp }, delai.Token); } catch { }
+        try { await api.Rpc("ac_fermer_session", new { jeton }, delai.Token); } catch { }
     }
 }

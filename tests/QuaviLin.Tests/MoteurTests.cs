@@ -44,10 +44,10 @@ public class MoteurTests
         var vpn = new List<Detection> { new("vpn", null, "tun0") };
         using (var coupee = Coupee())
         {
-            Co.SetValue(moteur, coupee);
+            ChampApi.SetValue(moteur, coupee);
             await Assert.ThrowsAnyAsync<Exception>(() => (Task)signaler.Invoke(moteur, [vpn, CancellationToken.None]));
         }
-        Co.SetValue(moteur, api);
+        ChampApi.SetValue(moteur, api);
         await (Task)signaler.Invoke(moteur, [vpn, CancellationToken.None]);
         Assert.Contains("Signalé : VPN / adaptateur virtuel actif (tun0).", journal);
     }
@@ -59,13 +59,13 @@ public class MoteurTests
         using var api = new Api();
         using var coupee = Coupee();
         var moteur = new Moteur(coupee, await Banc.Session(api, "Coupure"));
-        _ = Task.Delay(2000).ContinueWith(_ => Co.SetValue(moteur, api)); // la connexion revient
+        _ = Task.Delay(2000).ContinueWith(_ => ChampApi.SetValue(moteur, api)); // la connexion revient
         var (journal, _, _) = await Executer(moteur, 35);
         Assert.Contains("Liste des signatures chargée (1).", journal);
     }
 
     // Le champ du moteur qui tient sa connexion, et une connexion qui ne joint rien.
-    private static readonly FieldInfo Co = typeof(Moteur).GetField("co", BindingFlags.NonPublic | BindingFlags.Instance)!;
+    private static readonly FieldInfo ChampApi = typeof(Moteur).GetField("api", BindingFlags.NonPublic | BindingFlags.Instance)!;
 
     private static Api Coupee()
     {
