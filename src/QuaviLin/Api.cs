@@ -84,8 +84,8 @@ internal sealed class Api : IDisposable
             var texte = await reponse.Content.ReadAsStringAsync(annulation);
             if (reponse.IsSuccessStatusCode)
                 return string.IsNullOrWhiteSpace(texte) ? null : JsonNode.Parse(texte);
-            var codeErreur = new ErreurApi(MessageErreur(texte, reponse.StatusCode.ToString()));
-            if (codeErreur.SessionTerminee) throw codeErreur;
+            var erreur = new ErreurApi(MessageErreur(texte, reponse.StatusCode.ToString()));
+            if (erreur.SessionTerminee) throw erreur;
         }
         catch (ErreurApi e) when (e.SessionTerminee) { throw; }  // Session terminee : pas de basculement vers Supabase.
         catch (OperationCanceledException) when (annulation.IsCancellationRequested) { throw; }

@@ -22,9 +22,9 @@ internal static class Diagnostic
             new(6, "pilote", "disk.sys"),
         };
 
-        var Report = new StringBuilder();
-        Report.AppendLine($"QuaviLin {Config.Version} (build {Config.Build}) - diagnostic {DateTime.Now}");
-        Report.AppendLine("Administrateur : " + new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator));
+        var rapport = new StringBuilder();
+        rapport.AppendLine($"QuaviLin {Config.Version} (build {Config.Build}) - diagnostic {DateTime.Now}");
+        rapport.AppendLine("Administrateur : " + new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator));
 
         void Record(string nom, Func<object?> f)
         {
@@ -36,7 +36,7 @@ internal static class Diagnostic
             string texte = sortie is IEnumerable<Detection> liste
                 ? string.Join(" | ", liste.Select(x => $"#{x.SignatureId} {x.Valeur}"))
                 : sortie?.ToString() ?? "null";
-            Report.AppendLine($"{nom} ({chrono.ElapsedMilliseconds} ms, CPU {cpu:0} ms) : {texte}");
+            rapport.AppendLine($"{nom} ({chrono.ElapsedMilliseconds} ms, CPU {cpu:0} ms) : {texte}");
         }
 
         Record("Processus", () => Analyse.Processus(sigs));
@@ -52,6 +52,6 @@ internal static class Diagnostic
         });
         Record("Processus+Fenetres (2e passage)", () => Analyse.Processus(sigs).Concat(Analyse.Fenetres(sigs)).ToList());
 
-        File.WriteAllText(fichier, Report.ToString());
+        File.WriteAllText(fichier, rapport.ToString());
     }
 }

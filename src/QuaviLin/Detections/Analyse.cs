@@ -12,12 +12,12 @@ internal static partial class Analyse
 {
     public static List<Detection> Processus(IReadOnlyList<Signature> signatures)
     {
-        var bySlug = new Dictionary<string, Signature>(StringComparer.OrdinalIgnoreCase);
+        var parNom = new Dictionary<string, Signature>(StringComparer.OrdinalIgnoreCase);
         foreach (var s in signatures.Where(s => s.Type == "processus"))
-            bySlug.TryAdd(SansExtension(s.Valeur, ".exe"), s);
+            parNom.TryAdd(SansExtension(s.Valeur, ".exe"), s);
 
         var found = new List<Detection>();
-        if (bySlug.Count == 0) return found;
+        if (parNom.Count == 0) return found;
 
         foreach (var p in Process.GetProcesses())
         {
@@ -26,7 +26,7 @@ internal static partial class Analyse
                 string nom;
                 try { nom = p.ProcessName; }
                 catch { continue; } // processus protégés / déjà terminés
-                if (bySlug.TryGetValue(nom, out var sig))
+                if (parNom.TryGetValue(nom, out var sig))
                     found.Add(new Detection("signature", sig.Id, nom + ".exe"));
             }
         }
@@ -86,12 +86,12 @@ internal static partial class Analyse
 
     public static List<Detection> Pilotes(IReadOnlyList<Signature> signatures)
     {
-        var bySlug = new Dictionary<string, Signature>(StringComparer.OrdinalIgnoreCase);
+        var parNom = new Dictionary<string, Signature>(StringComparer.OrdinalIgnoreCase);
         foreach (var s in signatures.Where(s => s.Type == "pilote"))
-            bySlug.TryAdd(SansExtension(s.Valeur, ".sys"), s);
+            parNom.TryAdd(SansExtension(s.Valeur, ".sys"), s);
 
         var found = new List<Detection>();
-        if (bySlug.Count == 0) return found;
+        if (parNom.Count == 0) return found;
 
         IReadOnlyList<System.ServiceProcess.ServiceController> services;
         try { services = System.ServiceProcess.ServiceController.GetDevices(); }
@@ -105,8 +105,8 @@ internal static partial class Analyse
                 {
                     if (svc.Status != System.ServiceProcess.ServiceControllerStatus.Running) continue;
                     string? fichier = FichierPilote(svc.ServiceName);
-                    if (bySlug.TryGetValue(svc.ServiceName, out var sig)
-                        || (fichier != null && bySlug.TryGetValue(fichier, out sig)))
+                    if (parNom.TryGetValue(svc.ServiceName, out var sig)
+                        || (fichier != null && parNom.TryGetValue(fichier, out sig)))
                         found.Add(new Detection("signature", sig.Id,
                             fichier != null ? svc.ServiceName + " (" + fichier + ".sys)" : svc.ServiceName));
                 }
