@@ -7,7 +7,7 @@ namespace QuaviLin;
 // Onglet « Matchs » : les matchs en cours ou programmés, avec le choix du
 // match joué. Un match choisi se joue ; sans choix, le programme le détecte
 // automatiquement.
-internal sealed partial class PageMatchs : UserControl
+internal sealed class PageMatchs : UserControl
 {
     private sealed record Match(
         string Id, string Contexte, string Titre, string Format,
